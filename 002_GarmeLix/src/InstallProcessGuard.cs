@@ -21,6 +21,9 @@ namespace GarmeLix {
                             : "AI 工具箱";
                     }
                 }
+                // A process that exits between the listing and reading its name no longer blocks;
+                // Mono only reads the name then, and throws for it.
+                catch (InvalidOperationException) { }
                 finally {
                     process.Dispose();
                 }

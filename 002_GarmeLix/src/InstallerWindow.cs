@@ -201,8 +201,8 @@ namespace GarmeLix
                 return r.Installation.Name + "：" + (r.Success ? (r.WasUpdate ? "更新完成" : "安装完成") : "失败 · " + r.Error) + (string.IsNullOrWhiteSpace(r.Warning) ? "" : "\r\n" + r.Warning);
             })) + "\r\n仅修复本工具箱旧缓存，未修改其他插件。";
             // Results are kept on screen and the primary button is hidden, so the window can only
-            // be closed after a run.
-            completed = true; LastExitCode = failed == 0 ? 0 : 1;
+            // be closed after a run. The timer stops so that it does not replace the result hint.
+            completed = true; LastExitCode = failed == 0 ? 0 : 1; processTimer.Stop();
             installations.Enabled = true; close.Enabled = true; close.Text = "关闭"; primary.Visible = false;
             state.Text = failed == 0 ? "全部完成" : "完成 " + success + "，失败 " + failed;
             runningHint.Text = failed == 0 ? "安装完成，重新打开 CorelDRAW 即可使用。" : "部分版本未完成，请查看上方结果后重试。";
