@@ -62,8 +62,9 @@ namespace BeldeRix.Tests
         public void FindsInstallationsNewestFirstAndAcceptsOnlyProgramsFolders()
         {
             string older = Corel("24"), newer = Corel("25"), x86 = Corel("26", "Programs");
-            Assert.Equal(new[] { newer, older }, InstallerEngine.FindInstallations().Select(x => x.Programs64));
-            Assert.Equal("CorelDRAW 25", InstallerEngine.FindInstallations()[0].Name);
+            List<CorelInstallation> found = InstallerEngine.FindInstallations();
+            Assert.Equal(new[] { newer, older }, found.Select(x => x.Programs64));
+            Assert.Equal("CorelDRAW 25", found[0].Name);
             Assert.Equal(newer, InstallerEngine.CreateInstallation(newer).Programs64);
             Assert.Equal(newer, InstallerEngine.CreateInstallation(Path.GetDirectoryName(newer)).Programs64);
             Assert.Null(InstallerEngine.CreateInstallation(x86));
