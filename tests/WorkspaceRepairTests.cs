@@ -57,6 +57,9 @@ namespace BeldeRix.Tests
             byte[] elsewhereBytes = File.ReadAllBytes(elsewhere);
             string broken = Path.Combine(corel, "CorelDRAW 2024", "Draw", "Workspace", "Broken.cdws");
             File.WriteAllText(broken, "not a workspace");
+            string indented = Path.Combine(corel, "CorelDRAW 2024", "Draw", "Workspace", "Indented.cdws");
+            WriteWorkspace(indented, "<uiConfig>\n  <container guid='Framework_MainFrame-layout'>\n    <toolbar guidRef='" + Standard + "' />\n    <toolbar guidRef='" + Toolbar + "' dock='top' dockHost.size='(514,40)' />\n  </container>\n</uiConfig>");
+            byte[] indentedBytes = File.ReadAllBytes(indented);
 
             WorkspaceRepairReport report = WorkspaceCacheRepair.RepairDirectory(corel, backups);
             Assert.Equal(1, report.Changed);
@@ -73,6 +76,7 @@ namespace BeldeRix.Tests
             }
             Assert.Equal(2, repaired.SelectNodes("//toolbar[@guidRef='" + Standard + "']").Count);
             Assert.Equal(elsewhereBytes, File.ReadAllBytes(elsewhere));
+            Assert.Equal(indentedBytes, File.ReadAllBytes(indented));
             string skipped = Assert.Single(report.Skipped);
             Assert.Contains(broken, skipped);
             Assert.Equal("not a workspace", File.ReadAllText(Directory.GetFiles(backups, "Broken-unreadable-*.cdws").Single()));

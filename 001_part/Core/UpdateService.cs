@@ -37,7 +37,7 @@ namespace BeldeRix
                 if (MessageBox.Show(owner, "发现新版本 " + update.Version + "，是否打开下载页面？", "AI 工具箱",
                         MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
-                    Process.Start(update.Url);
+                    Process.Start(update.Url)?.Dispose();
                 }
             }
             catch

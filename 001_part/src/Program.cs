@@ -87,8 +87,8 @@ internal static class Program
             }
             if (preset != null) aiWindow.SelectPreset(preset);
             if (!aiWindow.IsVisible) aiWindow.Show();
-            // Restores the window from minimized before activating it.
-            aiWindow.WindowState = WindowState.Normal;
+            // Restores the window from minimized before activating it; a maximized window stays maximized.
+            if (aiWindow.WindowState == WindowState.Minimized) aiWindow.WindowState = WindowState.Normal;
             aiWindow.Activate();
         };
         // An empty or whitespace tool name opens "home"; other names pass through unchanged.

@@ -149,11 +149,12 @@ namespace GarmeLix {
                         "toolbar[@guidRef='" + ToolbarGuid + "']")
                         .Cast<XmlElement>()
                         .ToArray();
-                    // If exactly one toolbar already sits right after the standard toolbar with
-                    // the expected dock and size and no userVisibility, the layout is left as is.
-                    // This keeps repeated runs from rewriting the file.
+                    // If exactly one toolbar already sits right after the standard toolbar (with
+                    // only whitespace between them) with the expected dock and size and no
+                    // userVisibility, the layout is left as is. This keeps repeated runs from
+                    // rewriting the file.
                     if (existingToolbars.Length == 1 &&
-                        ReferenceEquals(existingToolbars[0].PreviousSibling, primary) &&
+                        ReferenceEquals(existingToolbars[0].SelectSingleNode("preceding-sibling::*[1]"), primary) &&
                         existingToolbars[0].GetAttribute("dock") == "top" &&
                         existingToolbars[0].GetAttribute("dockHost.size") == "(514,40)" &&
                         !existingToolbars[0].HasAttribute("userVisibility")) {

@@ -264,10 +264,11 @@ namespace BeldeRix
             string exe = Path.Combine(runtime, "AI工具箱.exe");
             if (!File.Exists(exe)) throw new FileNotFoundException("缺少独立运行程序，请重新安装最新版。", exe);
             // The tool id goes to the companion program only through this argument; the host
-            // object reaches it through the registration above.
+            // object reaches it through the registration above. The Process object is disposed at
+            // once; the companion program keeps running.
             Process.Start(new ProcessStartInfo(exe, "--tool=" + id) {
                 WorkingDirectory = runtime, UseShellExecute = false, CreateNoWindow = true
-            });
+            })?.Dispose();
         }
 
         /// <summary>
