@@ -9,19 +9,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Application = System.Windows.Application;
-using Point = System.Windows.Point;
 using Window = System.Windows.Window;
 using MessageBox = System.Windows.MessageBox;
-using Clipboard = System.Windows.Clipboard;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using ScrollViewer = System.Windows.Controls.ScrollViewer;
-using TextBox = System.Windows.Controls.TextBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using CheckBox = System.Windows.Controls.CheckBox;
-using System.Runtime.CompilerServices;
-using Corel.Interop.VGCore;
 
 internal static class Program
 {
