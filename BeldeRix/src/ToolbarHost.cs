@@ -170,8 +170,7 @@ namespace BeldeRix
                 Child = Icon("\uE790", 17d)
             });
             foreach (var tool in Tools.Where(x => visible.Contains(x.Id))) panel.Children.Add(Button(tool));
-            var more = Button(new Tool("more", "更多", "\uE80A"));
-            panel.Children.Add(more);
+            panel.Children.Add(Button(new Tool("more", "更多", "\uE80A")));
             Content = panel;
             // Measures with unlimited width so the panel reports its natural width; rounding up
             // and pinning Min, Max and Width keeps the host from stretching or clipping the strip.

@@ -82,7 +82,6 @@ namespace GarmeLix {
             string temporary = file + ".belderix-" + Guid.NewGuid().ToString("N") + ".tmp";
             File.Copy(file, temporary, true);
             try {
-                bool changed;
                 using (ZipArchive archive = ZipFile.Open(temporary, ZipArchiveMode.Update)) {
                     ZipArchiveEntry entry = archive.GetEntry("content/workspace.xml");
                     if (entry == null) throw new InvalidDataException("CDR 工作区缺少 content/workspace.xml。");
@@ -94,10 +93,9 @@ namespace GarmeLix {
                     using (XmlReader reader = XmlReader.Create(input, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) {
                         document.Load(reader);
                     }
-                    changed = RemoveProductCache(document);
                     // If nothing changed, the file is left alone and the temporary copy is deleted
                     // in finally.
-                    if (!changed) return false;
+                    if (!RemoveProductCache(document)) return false;
                     // The entry is deleted and recreated because an Update-mode entry stream can
                     // leave old trailing bytes if the new content is shorter.
                     entry.Delete();
@@ -144,7 +142,7 @@ namespace GarmeLix {
                 "//container[@guid='Framework_SDI-layout' or @guidRef='Framework_SDI-layout']" +
                 "//toolbar[@guidRef='" + StandardToolbarGuid + "']");
             if (primaryToolbars != null) {
-                foreach (XmlElement primary in primaryToolbars.Cast<XmlElement>()) {
+                foreach (XmlElement primary in primaryToolbars) {
                     XmlElement[] existingToolbars = primary.ParentNode.SelectNodes(
                         "toolbar[@guidRef='" + ToolbarGuid + "']")
                         .Cast<XmlElement>()
@@ -164,13 +162,13 @@ namespace GarmeLix {
                         toolbar.ParentNode.RemoveChild(toolbar);
                         changed = true;
                     }
-                    XmlElement standardToolbar = document.CreateElement("toolbar");
-                    standardToolbar.SetAttribute("guidRef", ToolbarGuid);
-                    standardToolbar.SetAttribute("dock", "top");
-                    standardToolbar.SetAttribute("dockHost.size", "(514,40)");
+                    XmlElement newToolbar = document.CreateElement("toolbar");
+                    newToolbar.SetAttribute("guidRef", ToolbarGuid);
+                    newToolbar.SetAttribute("dock", "top");
+                    newToolbar.SetAttribute("dockHost.size", "(514,40)");
                     // In any other state, all copies are removed and one toolbar is inserted right
                     // after the standard toolbar in each main or SDI layout.
-                    primary.ParentNode.InsertAfter(standardToolbar, primary);
+                    primary.ParentNode.InsertAfter(newToolbar, primary);
                     changed = true;
                 }
             }

@@ -81,8 +81,7 @@ internal static class Program
             aiWindow.Activate();
         };
         // An empty or whitespace tool name opens "home"; other names pass through unchanged.
-        var home = new BeldeRix.ToolboxWindow(new BeldeRix.CorelBridge(cdr), openAi, string.IsNullOrWhiteSpace(tool) ? "home" : tool);
-        return home;
+        return new BeldeRix.ToolboxWindow(new BeldeRix.CorelBridge(cdr), openAi, string.IsNullOrWhiteSpace(tool) ? "home" : tool);
     }
 
     /// <summary>工具箱是独立进程，主窗口必须和 CorelDRW 绑定关系才能正确“置顶但不抢 Corel 子窗口”。</summary>
