@@ -18,7 +18,7 @@ namespace GarmeLix {
                     if (IsBlockingName(process.ProcessName)) {
                         return string.Equals(process.ProcessName, "CorelDRW", StringComparison.OrdinalIgnoreCase)
                             ? "CorelDRAW"
-                            : "AI 工具箱";
+                            : InstallerEngine.Product;
                     }
                 }
                 // A process that exits between the listing and reading its name no longer blocks;

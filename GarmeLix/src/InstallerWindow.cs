@@ -62,7 +62,7 @@ namespace GarmeLix
         {
             Panel header = new Panel{ Dock = DockStyle.Top, Height = 88, BackColor = Green };
             Controls.Add(header);
-            header.Controls.Add(new Label{ Text = "AI 工具箱", ForeColor = Color.White, Font = new Font("Microsoft YaHei UI", 20F, FontStyle.Bold), AutoSize = true, Location = new Point(24, 15) });
+            header.Controls.Add(new Label{ Text = InstallerEngine.Product, ForeColor = Color.White, Font = new Font("Microsoft YaHei UI", 20F, FontStyle.Bold), AutoSize = true, Location = new Point(24, 15) });
             // Shows major.minor.build of this executable, e.g. 1.4.2 for assembly version 1.4.2.0.
             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
             header.Controls.Add(new Label{ Text = "安装与更新中心  ·  v" + version, ForeColor = Color.FromArgb(220,245,238), Font = new Font("Microsoft YaHei UI", 9.5F), AutoSize = true, Location = new Point(27, 56) });
